@@ -399,7 +399,8 @@ namespace RocketLeagueReplayManager
         {
             List<byte> data = new List<byte>();
 
-            int header = s.Length + 1;
+            // An empty string is a length of 0 with nothing after it, as ReadString reads it.
+            int header = s.Length > 0 ? s.Length + 1 : 0;
             bool encode_as_unicode = s.Any(c => c > 255);
 
             if (encode_as_unicode)

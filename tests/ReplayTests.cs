@@ -87,6 +87,13 @@ public class ReplayTests
         return captions;
     }
 
+    static RocketLeagueReplay LoadShowingNoBox(string path)
+    {
+        RocketLeagueReplay replay = null;
+        Assert.Empty(Boxes(() => replay = RocketLeagueReplay.Load(path)));
+        return replay;
+    }
+
     static void AssertOthers(Dictionary<string, RocketLeagueReplay.Property> p)
     {
         Assert.Equal(3, p.GetIntProperty("TeamSize"));
@@ -102,7 +109,7 @@ public class ReplayTests
     public void LoadReadsHeaderAndEveryKind()
     {
         byte[] data = Replay(Every);
-        var replay = RocketLeagueReplay.Load(Write(data));
+        var replay = LoadShowingNoBox(Write(data));
 
         Assert.Equal((uint)(data.Length - 8 - Body.Length), replay.header_size);
         Assert.Equal(0x12345678u, replay.header_crc);
@@ -112,15 +119,13 @@ public class ReplayTests
         Assert.Equal("Park_P", replay.properties.GetStringProperty("MapName"));
         AssertOthers(replay.properties);
 
-        RocketLeagueReplay missing = null;
-        Assert.Empty(Boxes(() => missing = RocketLeagueReplay.Load(Path.Combine(Path.GetTempPath(), "absent.replay"))));
-        Assert.Null(missing);
+        Assert.Null(LoadShowingNoBox(Path.Combine(Path.GetTempPath(), "absent.replay")));
     }
 
     [Fact]
     public void GettersFollowTheirRules()
     {
-        var p = RocketLeagueReplay.Load(Write(Replay(Every))).properties;
+        var p = LoadShowingNoBox(Write(Replay(Every))).properties;
         Assert.Equal("Final", p.GetStringProperty("ReplayName"));
         Assert.True(p.ContainsProperty("Goals"));
         Assert.False(p.ContainsProperty("Absent"));
@@ -141,8 +146,9 @@ public class ReplayTests
     {
         string path = Write(Replay(Every));
         string copy = Path.GetTempFileName();
-        var replay = RocketLeagueReplay.Load(path);
+        var replay = LoadShowingNoBox(path);
         Assert.True(replay.properties.SetProperty("ReplayName", "A much longer replay name"));
+        Assert.True(replay.properties.SetProperty("MapName", ""));
         Assert.False(replay.properties.SetProperty("Absent", "x"));
 
         replay.SaveModifications(path, copy);
@@ -150,12 +156,12 @@ public class ReplayTests
 
         byte[] saved = File.ReadAllBytes(copy);
         Assert.Equal(saved, File.ReadAllBytes(path));
-        var reloaded = RocketLeagueReplay.Load(copy);
+        var reloaded = LoadShowingNoBox(copy);
         Assert.Equal((uint)(saved.Length - 8 - Body.Length), reloaded.header_size);
         Assert.Equal(CRC32.CalculateCrc(saved, 8, (int)reloaded.header_size), reloaded.header_crc);
         Assert.Equal(Body, saved.Skip(saved.Length - Body.Length));
         Assert.Equal("A much longer replay name", reloaded.properties.GetStringProperty("ReplayName"));
-        Assert.Equal("Park_P", reloaded.properties.GetStringProperty("MapName"));
+        Assert.Equal("", reloaded.properties.GetStringProperty("MapName"));
         AssertOthers(reloaded.properties);
 
         string output = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
