@@ -21,13 +21,31 @@ namespace RocketLeagueReplayManager
             return SetProperty<T>(source, name, data, false);
         }
 
+        // The type name DecodeProperty gives each kind of value.
+        private static readonly Dictionary<Type, string> propertyTypes = new Dictionary<Type, string>
+        {
+            { typeof(int), "IntProperty" },
+            { typeof(string), "StrProperty" },
+            { typeof(float), "FloatProperty" },
+            { typeof(long), "QWordProperty" },
+            { typeof(byte), "BoolProperty" },
+            { typeof(Tuple<string, string>), "ByteProperty" },
+            { typeof(Dictionary<string, RocketLeagueReplay.Property>[]), "ArrayProperty" },
+        };
+
         /// <summary>
-        /// Only the data field is replaced. The name, type and data_size stay as they were decoded.
+        /// Only the data field of an existing property is replaced. The name, type and data_size
+        /// stay as they were decoded. With create set, an absent name is added as a new property
+        /// holding the data, with the type name DecodeProperty gives that kind of value (a string
+        /// is a StrProperty) and data_size and unknown0 0, so SaveModifications can write it; another
+        /// kind throws KeyNotFoundException. A null source gives false.
         /// </summary>
         public static bool SetProperty<T>(this Dictionary<string, RocketLeagueReplay.Property> source, string name, T data, bool create)
         {
             if (source != null && (create || source.ContainsKey(name)))
             {
+                if (source.ContainsKey(name) == false)
+                    source.Add(name, new RocketLeagueReplay.Property { name = name, type = propertyTypes[typeof(T)] });
                 source[name].data = data;
                 return true;
             }

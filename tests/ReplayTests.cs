@@ -149,6 +149,7 @@ public class ReplayTests
         var replay = LoadShowingNoBox(path);
         Assert.True(replay.properties.SetProperty("ReplayName", "A much longer replay name"));
         Assert.True(replay.properties.SetProperty("MapName", ""));
+        Assert.True(replay.properties.SetProperty("Comment", "Created", true));
         Assert.False(replay.properties.SetProperty("Absent", "x"));
 
         replay.SaveModifications(path, copy);
@@ -162,6 +163,7 @@ public class ReplayTests
         Assert.Equal(Body, saved.Skip(saved.Length - Body.Length));
         Assert.Equal("A much longer replay name", reloaded.properties.GetStringProperty("ReplayName"));
         Assert.Equal("", reloaded.properties.GetStringProperty("MapName"));
+        Assert.Equal("Created", reloaded.properties.GetStringProperty("Comment"));
         AssertOthers(reloaded.properties);
 
         string output = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
