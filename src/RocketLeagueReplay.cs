@@ -50,7 +50,7 @@ namespace RocketLeagueReplayManager
 
             try
             {
-                using (var reader = new BinaryReader(new System.IO.FileStream(path, System.IO.FileMode.Open), Encoding.UTF8))
+                using (var reader = new BinaryReader(new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read), Encoding.UTF8))
                 {
                     replay = Decode(reader);
                 }                
@@ -76,7 +76,7 @@ namespace RocketLeagueReplayManager
             }
             byte[] data = null;
 
-            using (BinaryReader reader = new BinaryReader(new System.IO.FileStream(originalPath, System.IO.FileMode.Open), Encoding.UTF8))
+            using (BinaryReader reader = new BinaryReader(new System.IO.FileStream(originalPath, System.IO.FileMode.Open, System.IO.FileAccess.Read), Encoding.UTF8))
             {
                 data = Encode(reader);
             }

@@ -120,6 +120,11 @@ public class ReplayTests
         AssertOthers(replay.properties);
 
         Assert.Null(LoadShowingNoBox(Path.Combine(Path.GetTempPath(), "absent.replay")));
+
+        // Another program reading the replay lets others read it, not write it.
+        string path = Write(data);
+        using (File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+            Assert.Equal(868u, LoadShowingNoBox(path).version_major);
     }
 
     [Fact]
@@ -152,7 +157,8 @@ public class ReplayTests
         Assert.True(replay.properties.SetProperty("Comment", "Created", true));
         Assert.False(replay.properties.SetProperty("Absent", "x"));
 
-        replay.SaveModifications(path, copy);
+        using (File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+            replay.SaveModifications(path, copy);
         replay.SaveModifications(path, path);
 
         byte[] saved = File.ReadAllBytes(copy);
