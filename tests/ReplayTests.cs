@@ -109,7 +109,8 @@ public class ReplayTests
     public void LoadReadsHeaderAndEveryKind()
     {
         byte[] data = Replay(Every);
-        var replay = LoadShowingNoBox(Write(data));
+        string path = Write(data);
+        var replay = LoadShowingNoBox(path);
 
         Assert.Equal((uint)(data.Length - 8 - Body.Length), replay.header_size);
         Assert.Equal(0x12345678u, replay.header_crc);
@@ -122,7 +123,6 @@ public class ReplayTests
         Assert.Null(LoadShowingNoBox(Path.Combine(Path.GetTempPath(), "absent.replay")));
 
         // Another program reading the replay lets others read it, not write it.
-        string path = Write(data);
         using (File.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read))
             Assert.Equal(868u, LoadShowingNoBox(path).version_major);
     }
