@@ -90,7 +90,7 @@ namespace RocketLeagueReplayManager
             {
                 using (BinaryWriter writer = new BinaryWriter(new System.IO.FileStream(modifiedPath, System.IO.FileMode.Create), Encoding.UTF8))
                 {
-                    writer.Write(data.ToArray());
+                    writer.Write(data);
                 }
             }
             catch (Exception ex)
