@@ -151,7 +151,7 @@ namespace RocketLeagueReplayManager
 
             // Skip original headers
             uint header_size = originalReader.ReadUInt32();
-            uint header_crc2 = originalReader.ReadUInt32();
+            originalReader.ReadUInt32();
             // The old header is skipped by its own recorded size, which can differ from the new
             // header.
             originalReader.BaseStream.Position += header_size;
